@@ -1,0 +1,6 @@
+namespace RenvaLin;
+
+public interface IReynoldsPartsWriter
+{
+    SendReynoldsPartsResponse Send(string orderNumber, SendReynoldsPartsRequest request, CancellationToken cancellationToken);
+}
