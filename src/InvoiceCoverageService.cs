@@ -34,7 +34,7 @@ public sealed class InvoiceCoverageService(Store store, PdfService pdf, TimeProv
         // Persistence is the only point where this endpoint mutates storage or backup-derived state. Validate the
         // complete explicit selection first, then apply it atomically so partial failures cannot be mistaken for
         // intentional partial updates.
-        return store.Update(state =>
+        return store.Update<CoverageSubmissionResponse>(state =>
         {
             cancellationToken.ThrowIfCancellationRequested();
             foreach (CoverageSubmissionInvoice invoice in request.Invoices)

@@ -42,7 +42,7 @@ public sealed class LicenseRenewalWorker(
                 ex is HttpRequestException or LicenseServiceUnavailableException or
                     TaskCanceledException or LicenseValidationException or InvalidDataException or
                     System.Text.Json.JsonException or System.Security.Cryptography.CryptographicException or
-                    IOException)
+                    IOException or PlatformNotSupportedException)
             {
                 // Never log a certificate or activation code.
                 logger.LogWarning(

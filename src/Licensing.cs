@@ -111,7 +111,8 @@ public sealed class LicenseService(
       RequireSignedTokens = true,
       IssuerSigningKeys = keys
     });
-    if (!result.IsValid || result.Claims is not JsonElement claims) throw new LicenseValidationException(result.Exception?.Message ?? "The license certificate is invalid.");
+    if (!result.IsValid || result.SecurityToken is not JsonWebToken validated) throw new LicenseValidationException(result.Exception?.Message ?? "The license certificate is invalid.");
+    var claims = JsonDocument.Parse(Base64UrlEncoder.Decode(validated.EncodedPayload)).RootElement;
     if (String(claims, "productId") != ProductId) throw new LicenseValidationException("The certificate is for a different product.");
     if (!Guid.TryParse(String(claims, "installationId"), out var tokenInstallation) || tokenInstallation != Guid.Parse(Data.ComputerCode)) throw new LicenseValidationException("The certificate belongs to another computer.");
     if (claims.TryGetProperty("permissions", out var permissions) && permissions.EnumerateArray().Any(f => f.ValueKind != JsonValueKind.String || f.GetString() is not ("coding" or "export"))) throw new LicenseValidationException("The certificate grants an unrecognized capability.");

@@ -25,7 +25,9 @@ builder.Services.AddSingleton<IInvoiceCoverageService, InvoiceCoverageService>()
 builder.Services.AddSingleton<IInvoiceDeletionService, InvoiceDeletionService>();
 builder.Services.AddSingleton<IReceivingService, ReceivingService>();
 builder.Services.AddSingleton<ECommService>();
-builder.Services.AddSingleton<IReynoldsPartsWriter, ReynoldsPartsWriter>();
+builder.Services.AddSingleton<IReynoldsPartsWriter>(provider => new ReynoldsPartsWriter(
+    provider.GetRequiredService<Store>(), provider.GetRequiredService<TimeProvider>(), provider.GetRequiredService<ILogger<ReynoldsPartsWriter>>(),
+    provider.GetRequiredService<IConfiguration>()["ReynoldsPartsDirectory"] ?? "C:\\DCS2DSP"));
 builder.Services.AddSingleton<TotalVisOcr>();
 builder.Services.AddSingleton<ReceiptImportService>();
 builder.Services.AddSingleton<IGlAccountCorrectionService, GlAccountCorrectionService>();
@@ -53,6 +55,15 @@ var store = app.Services.GetRequiredService<Store>();
 var pdf = app.Services.GetRequiredService<PdfService>();
 var feedbackInbox = new FeedbackInbox(builder.Configuration["FeedbackFile"]
     ?? Environment.GetEnvironmentVariable("GM_CODER_FEEDBACK_FILE") ?? Path.Combine(store.Root, "FEATURES_AND_FIXES.md"));
+app.Use(async (context, next) =>
+{
+    try { await next(); }
+    catch (Exception exception) when (exception is ArgumentException or InvalidDataException && !context.Response.HasStarted)
+    {
+        context.Response.StatusCode = StatusCodes.Status400BadRequest;
+        await context.Response.WriteAsJsonAsync(new { error = exception.Message });
+    }
+});
 app.Use(async (context, next) =>
 {
     if (LicenseEndpoints.RequiresLicense(context.Request.Method, context.Request.Path) ||

@@ -39,7 +39,7 @@ public sealed class ShippingService(Store store)
         Accounting.Require(decisions.All(decision => decision is { Action: "skip" or "overwrite" or "append" }) &&
             decisions.Select(decision => decision.Id).Distinct().Count() == decisions.Count,
             "Choose Skip, Overwrite, or Append once for each overlapping shipment.");
-        return store.Update(state =>
+        return store.Update<ShippingImportResult>(state =>
         {
             Accounting.Require(request.Revision == Revision(state), "Shipping Review changed since this preview. Preview the file again before importing.");
             var document = state.Documents.FirstOrDefault(document => document.Id == request.DocumentId) ?? throw new ArgumentException("Preview the shipping PDF before importing.");

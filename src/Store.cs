@@ -254,8 +254,8 @@ public sealed class Store
             WeeklyStatements.ReadWeekEnding(statement.WeekEnding);
             Accounting.Require(restored.Documents.Any(document => document.Id == statement.DocumentId),
                 "Backup contains a weekly statement without its document reference.");
-            var bytes = validated.Single(file => file.Path == DocumentPath(statement.DocumentId)).Bytes;
-            Accounting.Require(WeeklyStatements.Parse(PdfService.ExtractText(bytes)).Date == statement.WeekEnding,
+            var statementBytes = validated.Single(file => file.Path == DocumentPath(statement.DocumentId)).Bytes;
+            Accounting.Require(WeeklyStatements.Parse(PdfService.ExtractText(statementBytes)).Date == statement.WeekEnding,
                 "Backup weekly statement date differs from its attached week.");
         }
         Accounting.Require(restored.GlReviews.Select(r => (r.BatchId, r.InvoiceNumber)).Distinct().Count()

@@ -1,8 +1,289 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Mail;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace RenvaLin;
+
+/// <summary>
+/// The workspace's rule book: user-error checks, account, rule and allocation validation, account splits,
+/// saved parts lists, approval fingerprints, coding suggestions and recipient/template normalising.
+/// </summary>
+public static class Accounting
+{
+    static readonly string[] Departments = ["Parts", "Service", "New Cars", "Used Cars", "Other"];
+    static readonly Regex PartNumber = new("^[A-Za-z0-9-]{1,40}$");
+
+    public static void Require([DoesNotReturnIf(false)] bool condition, string message)
+    {
+        if (!condition) throw new ArgumentException(message);
+    }
+
+    // Approvals depend only on the account chart: it is what a stamped packet prints besides the invoice itself.
+    public static string Fingerprint(AppState state) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(state.Accounts, Store.Json))));
+
+    public static void Invalidate(AppState state)
+    {
+        foreach (var invoice in state.Batches.SelectMany(batch => batch.Invoices)) Revoke(invoice);
+    }
+
+    public static void UpdateAccountApprovals(AppState state, string beforeFingerprint, Account? previous, Account updated)
+    {
+        var afterFingerprint = Fingerprint(state);
+        var changed = previous is not null && (previous.Code != updated.Code || previous.Label != updated.Label ||
+            previous.Department != updated.Department || previous.Active != updated.Active ||
+            previous.ManualSplitAmounts != updated.ManualSplitAmounts || !previous.SplitShares.SequenceEqual(updated.SplitShares));
+        foreach (var invoice in state.Batches.SelectMany(batch => batch.Invoices)
+                     .Where(invoice => invoice.Approved && invoice.ApprovalFingerprint == beforeFingerprint))
+            if (changed && invoice.Allocations.Any(allocation => allocation.AccountId == updated.Id)) Revoke(invoice);
+            else invoice.ApprovalFingerprint = afterFingerprint;
+    }
+
+    public static bool IsValidAccountCode(string? code) =>
+        code is { Length: >= 1 and <= 60 } && !code.Any(c => char.IsWhiteSpace(c) || char.IsControl(c));
+
+    public static void ValidateAccount(Account account, AppState state)
+    {
+        Require(account is not null && !string.IsNullOrWhiteSpace(account.Id) && account.Id.Length <= 64, "Invalid account ID.");
+        Require(!string.IsNullOrWhiteSpace(account.Label) && account.Label.Length <= 100, "Account label is required and must be at most 100 characters.");
+        Require(account.Code is not null && (account.Code == "" || IsValidAccountCode(account.Code)),
+            "Account code must be blank or 1 to 60 characters without whitespace or control characters.");
+        Require(account.Department is not null && (account.Department == "" || Departments.Contains(account.Department)),
+            "Department must be blank or one of Parts, Service, New Cars, Used Cars or Other.");
+        Require(account.Source is not null && account.SplitShares is not null, "Invalid account entry.");
+        Require(!account.Active || account.Code != "" && account.Department != "",
+            $"Enter and verify the account code and department of {account.Label} before activating it.");
+        if (account.SplitShares.Count == 0) return;
+        ValidateShares(account.SplitShares, state, account.Active, $"Split group {account.Label}",
+            share => share.AccountId != account.Id && state.Accounts.Any(a => a.Id == share.AccountId && a.SplitShares.Count == 0));
+    }
+
+    public static void ValidateRule(CodingRule rule, AppState state)
+    {
+        Require(rule is not null && !string.IsNullOrWhiteSpace(rule.Id) && rule.Version >= 1, "Invalid coding rule.");
+        Require(!string.IsNullOrWhiteSpace(rule.Name) && rule.Name.Length <= 100, "Rule name is required and must be at most 100 characters.");
+        Require(rule.MatchKind is not null && rule.MatchValue is not null && rule.Sign is not null, "Rule match and sign must be provided.");
+        Require(rule.MatchKind != "part" || PartTokens(rule.MatchValue).Any(),
+            $"Parts list {rule.Name} needs at least one part number.");
+        Require(rule.EffectiveFrom is not null && rule.EffectiveTo is not null &&
+                (rule.EffectiveFrom == "" || DateOnly.TryParseExact(rule.EffectiveFrom, "yyyy-MM-dd", out _)) &&
+                (rule.EffectiveTo == "" || DateOnly.TryParseExact(rule.EffectiveTo, "yyyy-MM-dd", out _)) &&
+                (rule.EffectiveFrom == "" || rule.EffectiveTo == "" || string.CompareOrdinal(rule.EffectiveFrom, rule.EffectiveTo) <= 0),
+            "Rule effective dates must be blank or YYYY-MM-DD, with the start on or before the end.");
+        Require(rule.Shares is { Count: > 0 }, $"Rule {rule.Name} needs at least one account share.");
+        ValidateShares(rule.Shares, state, rule.Active, $"Rule {rule.Name}", share => state.Accounts.Any(a => a.Id == share.AccountId));
+    }
+
+    static void ValidateShares(List<RuleShare> shares, AppState state, bool active, string owner, Func<RuleShare, bool> allowed)
+    {
+        Require(shares.All(share => share is not null && share.Percent > 0 && allowed(share)) &&
+                shares.Select(share => share.AccountId).Distinct().Count() == shares.Count,
+            $"{owner} must name existing accounts once each with positive percentages; split groups cannot contain split groups.");
+        Require(shares.Sum(share => share.Percent) == 100m, $"{owner} shares must total exactly 100%.");
+        Require(!active || shares.All(share => state.Accounts.Single(a => a.Id == share.AccountId).Active),
+            $"{owner} is active, so every account it shares into must be active.");
+    }
+
+    public static IEnumerable<string> PartTokens(string matchValue) =>
+        Regex.Split(matchValue ?? "", @"[\s,;]+").Where(token => token != "");
+
+    public static CodingRule AddRulePart(string ruleId, string partNumber, AppState state, bool moveFromOtherLists)
+    {
+        var index = state.Rules.FindIndex(rule => rule.Id == ruleId);
+        Require(index >= 0, "Parts list not found.");
+        var rule = state.Rules[index];
+        Require(rule.MatchKind == "part", "Parts can only be added to a saved parts list.");
+        var part = partNumber?.Trim() ?? "";
+        Require(PartNumber.IsMatch(part), "Enter one part number of 1 to 40 letters, digits or hyphens.");
+        for (var other = 0; other < state.Rules.Count; other++)
+        {
+            var otherRule = state.Rules[other];
+            if (otherRule.Id == ruleId || !otherRule.Active || otherRule.MatchKind != "part" ||
+                !PartTokens(otherRule.MatchValue).Contains(part, StringComparer.OrdinalIgnoreCase)) continue;
+            Require(moveFromOtherLists, $"Part {part} is already in the active parts list {otherRule.Name}. Move it from that list instead.");
+            state.Rules[other] = otherRule with
+            {
+                MatchValue = string.Join(", ", PartTokens(otherRule.MatchValue).Where(token => !token.Equals(part, StringComparison.OrdinalIgnoreCase))),
+                Version = otherRule.Version + 1
+            };
+            ValidateRule(state.Rules[other], state);
+        }
+        if (PartTokens(rule.MatchValue).Contains(part, StringComparer.OrdinalIgnoreCase)) return rule;
+        state.Rules[index] = rule with { MatchValue = string.Join(", ", PartTokens(rule.MatchValue).Append(part)), Version = rule.Version + 1 };
+        ValidateRule(state.Rules[index], state);
+        return state.Rules[index];
+    }
+
+    // Learns an approved invoice's unlisted parts into the one active parts list whose shares match its coding.
+    public static void LearnParts(Invoice invoice, AppState state)
+    {
+        if (invoice.IsRalvevan || invoice.Lines.Count == 0 || invoice.Net == 0) return;
+        var coding = invoice.Allocations.GroupBy(allocation => allocation.AccountId)
+            .Select(group => new RuleShare(group.Key, decimal.Round(group.Sum(allocation => allocation.Amount) * 100m / invoice.Net, 2)))
+            .OrderBy(share => share.AccountId, StringComparer.Ordinal).ToList();
+        var lists = state.Rules.Where(rule => rule.Active && rule.MatchKind == "part").ToList();
+        var targets = lists.Where(rule => rule.Shares.OrderBy(share => share.AccountId, StringComparer.Ordinal).SequenceEqual(coding)).ToList();
+        if (targets.Count != 1) return;
+        foreach (var part in invoice.Lines.Select(line => line.PartNumber.Trim()).Where(part => PartNumber.IsMatch(part)).Distinct(StringComparer.OrdinalIgnoreCase)
+                     .Where(part => !lists.Any(rule => PartTokens(rule.MatchValue).Contains(part, StringComparer.OrdinalIgnoreCase))).ToList())
+            AddRulePart(targets[0].Id, part, state, false);
+    }
+
+    public static List<Allocation> ExpandAccountSplits(List<Allocation> allocations, AppState state) =>
+        allocations.SelectMany(row => state.Accounts.FirstOrDefault(account => account.Id == row?.AccountId) is { SplitShares.Count: > 0 } group
+            ? Split(row.Amount, group.SplitShares, row.Note)
+            : [row]).ToList();
+
+    // Splits an amount by percentages; the last share takes the rounding remainder so the rows total the amount exactly.
+    static List<Allocation> Split(decimal amount, List<RuleShare> shares, string note)
+    {
+        var rows = shares.Select(share => new Allocation(share.AccountId,
+            decimal.Round(amount * share.Percent / 100m, 2, MidpointRounding.AwayFromZero), note)).ToList();
+        rows[^1] = rows[^1] with { Amount = rows[^1].Amount + amount - rows.Sum(row => row.Amount) };
+        return rows;
+    }
+
+    public static void ValidateAllocations(List<Allocation> allocations, decimal net, AppState state)
+    {
+        Require(allocations is { Count: > 0 and <= 20 } && allocations.All(row => row is not null && row.Note is { Length: <= 120 }),
+            "Provide 1 to 20 allocation rows with notes of at most 120 characters.");
+        Require(allocations.All(row => state.Accounts.Any(account => account.Id == row.AccountId &&
+                (account.SplitShares.Count > 0 || IsValidAccountCode(account.Code) && Departments.Contains(account.Department)))),
+            "Allocate only to saved accounts with a verified code and department.");
+        Require(allocations.All(row => decimal.Round(row.Amount, 2) == row.Amount), "Allocation amounts must be whole cents.");
+        Require(allocations.Sum(row => row.Amount) == net, $"Allocations must total the signed invoice net of {net:0.00}.");
+    }
+
+    public static void ValidateInvoiceCoding(List<Allocation> allocations, decimal net, bool isRalvevan, string reviewNote, AppState state)
+    {
+        if (isRalvevan)
+        {
+            Require(allocations is { Count: 0 }, "RALVEVAN message-only invoices cannot have account allocations.");
+            Require(!string.IsNullOrWhiteSpace(reviewNote) && reviewNote.Length <= 4000,
+                "RALVEVAN invoices need a printed instruction of at most 4,000 characters.");
+            return;
+        }
+        ValidateAllocations(allocations, net, state);
+        Require(allocations.All(row => state.Accounts.Any(account => account.Id == row.AccountId && account.Active && account.SplitShares.Count == 0)),
+            "Allocate only to active accounts, not saved split groups.");
+        Require(reviewNote is { Length: <= 100 }, "Printed instruction must be at most 100 characters including line breaks.");
+    }
+
+    public static List<RalvevanInvoiceReference> ValidateRalvevanInvoiceReferences(Invoice invoice, List<RalvevanInvoiceReference> references)
+    {
+        Require(references is not null && references.All(row => row is not null && !string.IsNullOrWhiteSpace(row.PartNumber) &&
+                row.InvoiceNumbers is { Count: <= 100 } &&
+                row.InvoiceNumbers.All(number => !string.IsNullOrWhiteSpace(number) && number.Trim().Length <= 60)),
+            "Each RALVEVAN reference needs a part number and at most 100 invoice numbers of at most 60 characters.");
+        var result = references.Select(row => new RalvevanInvoiceReference(row.PartNumber.Trim(),
+            row.InvoiceNumbers.Select(number => number.Trim()).Distinct().ToList())).ToList();
+        Require(result.All(row => invoice.Lines.Any(line => line.PartNumber.Trim().Equals(row.PartNumber, StringComparison.OrdinalIgnoreCase))) &&
+                result.Select(row => row.PartNumber).Distinct(StringComparer.OrdinalIgnoreCase).Count() == result.Count,
+            "RALVEVAN references must name this invoice's part numbers once each.");
+        return result;
+    }
+
+    public static string Signature(Invoice invoice) =>
+        invoice.Type.Trim().ToUpperInvariant() + "|" + string.Join(",", invoice.Lines.Select(line => line.PartNumber.Trim().ToUpperInvariant())
+            .Where(part => part != "").Distinct().Order(StringComparer.Ordinal));
+
+    public static Suggestion Suggest(Invoice invoice, AppState state, bool? fetCodedSeparate, InvoiceSummary? summary)
+    {
+        var version = invoice.SummaryPages.Count > 0 ? "summary" : "detail";
+        var signature = Signature(invoice);
+        var example = state.History.Where(history => history.Verified && history.Signature == signature && history.Net != 0 &&
+                history.Allocations.All(row => state.Accounts.Any(account => account.Id == row.AccountId)))
+            .OrderByDescending(history => history.Created).FirstOrDefault();
+        if (example is not null)
+        {
+            var scaled = example.Allocations.Select(row => row with
+            {
+                Amount = decimal.Round(row.Amount * invoice.Net / example.Net, 2, MidpointRounding.AwayFromZero)
+            }).ToList();
+            scaled[^1] = scaled[^1] with { Amount = scaled[^1].Amount + invoice.Net - scaled.Sum(row => row.Amount) };
+            var pages = example.SelectedVersion == "summary" ? invoice.SummaryPages : invoice.DetailPages;
+            return new(scaled, pages.Count > 0 ? example.SelectedVersion : version,
+                [$"Verified historical invoice {example.InvoiceNumber} has the same type and parts; its coding is scaled to this net."], []);
+        }
+        var date = invoice.Date;
+        var rules = state.Rules.Where(rule => rule.Active && rule.MatchKind == "part" &&
+            (rule.EffectiveFrom == "" || string.CompareOrdinal(rule.EffectiveFrom, date) <= 0) &&
+            (rule.EffectiveTo == "" || string.CompareOrdinal(rule.EffectiveTo, date) >= 0) &&
+            (rule.Sign is not ("positive" or "negative") || rule.Sign == (invoice.Net < 0 ? "negative" : "positive"))).ToList();
+        var allocations = new List<Allocation>();
+        var reasons = new List<string>();
+        foreach (var line in invoice.Lines)
+        {
+            var rule = rules.FirstOrDefault(rule => PartTokens(rule.MatchValue).Contains(line.PartNumber.Trim(), StringComparer.OrdinalIgnoreCase));
+            if (rule is null) continue;
+            allocations.AddRange(Split(line.Amount, rule.Shares, ""));
+            reasons.Add($"Part {line.PartNumber} is in the parts list {rule.Name}.");
+        }
+        allocations = allocations.GroupBy(row => row.AccountId).Select(group => new Allocation(group.Key, group.Sum(row => row.Amount), "")).ToList();
+        var uncovered = invoice.Net - allocations.Sum(row => row.Amount);
+        List<string> questions = allocations.Count == 0
+            ? ["No verified historical invoice or active parts list matches this invoice. Choose its accounts."]
+            : uncovered != 0 ? [$"{uncovered:0.00} of the net is not covered by a parts list. Choose its account."] : [];
+        return new(allocations, version, reasons, questions);
+    }
+
+    public static object Audit(Batch batch, AppState state) => new
+    {
+        batch,
+        accounts = state.Accounts,
+        rules = state.Rules,
+        historicalExamples = state.History.Where(h => h.Verified),
+        workspaceFingerprint = Fingerprint(state)
+    };
+
+    public static List<string> NormalizeCodingErrorRecipients(IEnumerable<string?>? recipients)
+    {
+        var result = new List<string>();
+        foreach (var recipient in (recipients ?? []).Select(value => value?.Trim() ?? "").Where(value => value != ""))
+        {
+            Require(recipient.Length <= 254 && !recipient.Any(c => char.IsWhiteSpace(c) || char.IsControl(c) || c is ',' or ';' or '<' or '>' or '"') &&
+                    MailAddress.TryCreate(recipient, out var address) && address.Address == recipient,
+                $"Enter each recipient as one plain email address; \"{recipient}\" is not.");
+            if (!result.Contains(recipient, StringComparer.OrdinalIgnoreCase)) result.Add(recipient);
+        }
+        return result;
+    }
+
+    public static List<EmailResponseTemplate> NormalizePacketEmailTemplates(IEnumerable<EmailResponseTemplate>? templates)
+    {
+        var result = new List<EmailResponseTemplate>();
+        foreach (var template in templates ?? [])
+        {
+            Require(template is { Id: not null, Name: not null, Kind: not null, Text: not null }, "Invalid email template.");
+            if (template.Name.Trim() == "" && template.Text.Trim() == "") continue;
+            var item = template with
+            {
+                Id = template.Id.Trim() == "" ? Guid.NewGuid().ToString("N") : template.Id.Trim(),
+                Name = template.Name.Trim(),
+                Kind = template.Kind.Trim()
+            };
+            Require(item.Name is { Length: > 0 and <= 100 }, "Each email template needs a name of at most 100 characters.");
+            Require(item.Kind == "subject" && item.Text.Length <= 200 && !item.Text.Any(char.IsControl) ||
+                    item.Kind == "body" && item.Text.Length <= 10_000,
+                "Email templates are subjects of at most 200 characters without control characters, or bodies of at most 10,000 characters.");
+            Require(result.All(existing => existing.Id != item.Id), "Email template IDs must be unique.");
+            result.Add(item);
+        }
+        return result;
+    }
+
+    static void Revoke(Invoice invoice)
+    {
+        invoice.Approved = false;
+        invoice.ApprovedAt = null;
+        invoice.ApprovalFingerprint = "";
+    }
+}
+
 
 internal static class EmailDraft
 {

@@ -147,3 +147,14 @@ public static class MonthlyReport
 
     private sealed record Entry(Invoice Invoice, GlCodingSnapshot Coding, GlReviewRecord? Review, string Month, bool Undated, bool SourceIssue);
 }
+
+public sealed class AiCodingReview
+{
+    public void ApplyTo(ref GlCodingSnapshot coding) { }
+}
+
+public static class AiCodingReviews
+{
+    // Nothing in the program captures an AI coding review for an invoice, so there is never one to apply.
+    public static AiCodingReview? CapturedAiCodingReview(this Invoice invoice, List<Account> accounts) => null;
+}

@@ -683,7 +683,7 @@ public sealed class ECommService(Store store, TimeProvider time)
                 orderAliases.Add(line.OrderNumber, canonical = line.OrderNumber);
             if (line.OrderNumber == canonical) continue;
             line.OrderNumber = canonical;
-            line.SourceFingerprint = ECommWorkbook.Fingerprint(line, normalized: true);
+            line.SourceFingerprint = ECommWorkbook.Fingerprint(line, includeStatuses: true);
         }
 
         var savedLines = state.ECommOrders.SelectMany(order => order.Lines).ToList();
@@ -814,7 +814,7 @@ public sealed class ECommService(Store store, TimeProvider time)
             !Allowed(saved.LineStatus, incoming.LineStatus) ||
             !Allowed(saved.OrderStatus, incoming.OrderStatus))
             return false;
-        return ECommWorkbook.Fingerprint(saved, normalized: false) == ECommWorkbook.Fingerprint(incoming, normalized: false);
+        return ECommWorkbook.Fingerprint(saved, includeStatuses: false) == ECommWorkbook.Fingerprint(incoming, includeStatuses: false);
     }
 
     private static void Apply(AppState state, DiffResult diff, string sourceHash)

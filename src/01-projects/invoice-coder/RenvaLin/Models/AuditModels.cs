@@ -26,3 +26,5 @@ public sealed record MonthlyStatementRecord(string Month, string DocumentId, Dat
 {
     public DateTimeOffset? ReviewedAt { get; init; }
 }
+
+public sealed record WeeklyStatementRecord(string WeekEnding, string DocumentId, DateTimeOffset UploadedAt);

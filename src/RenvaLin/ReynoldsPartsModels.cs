@@ -1,6 +1,0 @@
-namespace RenvaLin;
-
-public interface IReynoldsPartsWriter
-{
-    SendReynoldsPartsResponse Send(string orderNumber, SendReynoldsPartsRequest request, CancellationToken cancellationToken);
-}
