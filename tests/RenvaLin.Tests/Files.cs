@@ -76,9 +76,8 @@ public static class Files
             Text("Facility: 123", 700, 570);
             Text("Gross Weight: 5.5", 700, 558);
             const double top = 480, headerBottom = 460, row = 20, width = 88;
-            var bottom = headerBottom - row * shipment.Parts.Length;
             for (var column = 0; column <= headings.Length; column++)
-                page.DrawRectangle(new PdfPoint(20 + column * width, bottom), 0.5, top - bottom, 0.5, true);
+                page.DrawRectangle(new PdfPoint(20 + column * width, headerBottom), 0.5, top - headerBottom, 0.5, true);
             for (var line = 0; line <= shipment.Parts.Length; line++)
                 page.DrawRectangle(new PdfPoint(20, headerBottom - row * line), width * headings.Length, 0.5, 0.5, true);
             for (var column = 0; column < headings.Length; column++) Text(headings[column], 22 + column * width, 467);
