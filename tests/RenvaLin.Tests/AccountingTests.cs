@@ -2,14 +2,8 @@ using System.Text.Json;
 
 namespace RenvaLin.Tests;
 
-public sealed class AccountingTests : IDisposable
+public sealed class AccountingTests : AppTests
 {
-    readonly App app = new();
-    readonly HttpClient client;
-
-    public AccountingTests() => client = app.CreateClient();
-    public void Dispose() => app.Dispose();
-
     static object Settings(string storeNumber, params string[] recipients) => new
     {
         storeNumber, dealershipName = "", stampAccounts = new[] { "210", "", "", "" }, codingErrorRecipients = recipients
@@ -75,8 +69,8 @@ public sealed class AccountingTests : IDisposable
     public async Task PartsMoveBetweenListsOnlyWhenAsked()
     {
         var stock = await client.Account("Parts stock", "210");
-        var filters = await client.Post("/api/rules", Rule("Filters", "19300001, 19300002", stock)).Json200();
-        var oil = await client.Post("/api/rules", Rule("Oil", "19300009", stock)).Json200();
+        var filters = await client.Post("/api/rules", Workspace.Rule("Filters", "19300001, 19300002", stock)).Json200();
+        var oil = await client.Post("/api/rules", Workspace.Rule("Oil", "19300009", stock)).Json200();
 
         Assert.StartsWith("Part 19300001 is already in the active parts list Filters.", await client.Post($"/api/rules/{oil.Id()}/parts", new { partNumber = "19300001" }).Error());
         Assert.Equal("Enter one part number of 1 to 40 letters, digits or hyphens.", await client.Post($"/api/rules/{oil.Id()}/parts", new { partNumber = "1930 0001" }).Error());
@@ -92,8 +86,8 @@ public sealed class AccountingTests : IDisposable
     {
         var stock = await client.Account("Parts stock", "210");
         var shop = await client.Account("Shop supplies", "215");
-        var filters = await client.Post("/api/rules", Rule("Filters", "19300001", stock)).Json200();
-        await client.Post("/api/rules", Rule("Supplies", "55555555", shop)).Json200();
+        var filters = await client.Post("/api/rules", Workspace.Rule("Filters", "19300001", stock)).Json200();
+        await client.Post("/api/rules", Workspace.Rule("Supplies", "55555555", shop)).Json200();
         var batch = await client.ImportWeek(Workspace.Oil);
         var url = $"/api/batches/{batch.Id()}/invoices/{Workspace.Oil.Number}/suggest";
 
@@ -107,10 +101,4 @@ public sealed class AccountingTests : IDisposable
         Assert.Equal("19300001, 19300002", learned.GetProperty("matchValue").GetString());
         Assert.Empty((await client.GetAsync(url).Json200()).GetProperty("questions").EnumerateArray());
     }
-
-    static object Rule(string name, string parts, string accountId) => new
-    {
-        id = "", name, matchKind = "part", matchValue = parts, sign = "", shares = new[] { new { accountId, percent = 100m } },
-        active = true, effectiveFrom = "", effectiveTo = "", version = 0
-    };
 }

@@ -2,27 +2,11 @@ using System.Text.Json;
 
 namespace RenvaLin.Tests;
 
-public sealed class ECommTests : IDisposable
+public sealed class ECommTests : AppTests
 {
     static readonly string[] Header = ["Order Number", "Order Date", "First Name", "Last Name", "Dealer Inv. #", "Line Status", "Order Status", "Part #", "QTY", "Core Charge", "Seller Price", "Total Cost"];
     static string[] Row(string part, string status = "Ordered", string date = "2026-01-05", string quantity = "2") =>
         ["E1001", date, "Ann", "Lee", "19000001", status, status, part, quantity, "15.00", "100.00", "230.00"];
-
-    readonly string rrFolder = Directory.CreateTempSubdirectory("renvalin-rr-").FullName;
-    readonly App app;
-    readonly HttpClient client;
-
-    public ECommTests()
-    {
-        app = new App(("ReynoldsPartsDirectory", rrFolder));
-        client = app.CreateClient();
-    }
-
-    public void Dispose()
-    {
-        app.Dispose();
-        Directory.Delete(rrFolder, true);
-    }
 
     Task<JsonElement> Preview(byte[] workbook) => client.Upload("/api/ecomm/import-preview", ("file", "orders.xlsx", workbook)).Json200();
 
@@ -119,7 +103,7 @@ public sealed class ECommTests : IDisposable
         var line = (await ImportedOrder()).GetProperty("lines")[0];
         var sent = await client.Post("/api/ecomm/orders/E1001/reynolds-parts", new { lines = new[] { new { lineId = line.Id(), sourceFingerprint = line.GetProperty("sourceFingerprint").GetString() } } }).Json200();
         Assert.Equal(1, sent.GetProperty("linesWritten").GetInt32());
-        Assert.Contains("PP.LINEITEM: 19300001, 02, P,\"\"", File.ReadAllText(Path.Combine(rrFolder, "AMDSGMPP.txt")));
+        Assert.Contains("PP.LINEITEM: 19300001, 02, P,\"\"", File.ReadAllText(Path.Combine(app.DataRoot, "AMDSGMPP.txt")));
         Assert.StartsWith("Selected lines changed", await client.Post("/api/ecomm/orders/E1001/reynolds-parts", new { lines = new[] { new { lineId = line.Id(), sourceFingerprint = "stale" } } }).Error());
     }
 }

@@ -4,14 +4,8 @@ using UglyToad.PdfPig;
 
 namespace RenvaLin.Tests;
 
-public sealed class GlReviewTests : IDisposable
+public sealed class GlReviewTests : AppTests
 {
-    readonly App app = new();
-    readonly HttpClient client;
-
-    public GlReviewTests() => client = app.CreateClient();
-    public void Dispose() => app.Dispose();
-
     async Task<(string BatchId, string Stock, string Shop)> ExportedWeek()
     {
         var stock = await client.Account("Parts stock", "210");

@@ -6,14 +6,8 @@ using UglyToad.PdfPig.Writer;
 
 namespace RenvaLin.Tests;
 
-public sealed class InventoryTests : IDisposable
+public sealed class InventoryTests() : AppTests(new InventoryApp())
 {
-    readonly InventoryApp app = new();
-    readonly HttpClient client;
-
-    public InventoryTests() => client = app.CreateClient();
-    public void Dispose() => app.Dispose();
-
     async Task<(string BatchId, string Url)> ReviewedLine()
     {
         var batch = await client.ImportWeek(Workspace.Oil);

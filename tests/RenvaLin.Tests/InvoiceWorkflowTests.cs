@@ -3,14 +3,8 @@ using UglyToad.PdfPig;
 
 namespace RenvaLin.Tests;
 
-public sealed class InvoiceWorkflowTests : IDisposable
+public sealed class InvoiceWorkflowTests : AppTests
 {
-    readonly App app = new();
-    readonly HttpClient client;
-
-    public InvoiceWorkflowTests() => client = app.CreateClient();
-    public void Dispose() => app.Dispose();
-
     [Fact]
     public async Task ImportsAWeekOnceAndRefusesMissingOrRepeatedFiles()
     {
@@ -133,8 +127,8 @@ public sealed class InvoiceWorkflowTests : IDisposable
     {
         var stock = await client.Account("Parts stock", "210");
         var batch = await client.ImportWeek(Workspace.Oil);
-        var filters = await client.Post("/api/rules", Rule("Filters", "19300001", stock)).Json200();
-        var oil = await client.Post("/api/rules", Rule("Oil", "99999999", stock)).Json200();
+        var filters = await client.Post("/api/rules", Workspace.Rule("Filters", "19300001", stock)).Json200();
+        var oil = await client.Post("/api/rules", Workspace.Rule("Oil", "99999999", stock)).Json200();
         var url = $"/api/batches/{batch.Id()}/invoices/{Workspace.Oil.Number}/parts-list/{oil.Id()}";
 
         Assert.StartsWith("Part 19300001 is already in the active parts list Filters.", await client.Post(url).Error());
@@ -166,10 +160,4 @@ public sealed class InvoiceWorkflowTests : IDisposable
             .Select(row => (row.GetProperty("accountId").GetString()!, row.GetProperty("amount").GetDecimal())));
         Assert.Equal("detail", suggestion.GetProperty("selectedVersion").GetString());
     }
-
-    static object Rule(string name, string parts, string accountId) => new
-    {
-        id = "", name, matchKind = "part", matchValue = parts, sign = "", shares = new[] { new { accountId, percent = 100m } },
-        active = true, effectiveFrom = "", effectiveTo = "", version = 0
-    };
 }

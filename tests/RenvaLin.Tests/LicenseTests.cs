@@ -1,13 +1,7 @@
 namespace RenvaLin.Tests;
 
-public sealed class LicenseTests : IDisposable
+public sealed class LicenseTests : AppTests
 {
-    readonly App app = new();
-    readonly HttpClient client;
-
-    public LicenseTests() => client = app.CreateClient();
-    public void Dispose() => app.Dispose();
-
     [Fact]
     public async Task AnUnlicensedWorkspaceIsRefusedLicensedWritesButKeepsSetupOpen()
     {

@@ -3,14 +3,8 @@ using UglyToad.PdfPig;
 
 namespace RenvaLin.Tests;
 
-public sealed class ShippingTests : IDisposable
+public sealed class ShippingTests : AppTests
 {
-    readonly App app = new();
-    readonly HttpClient client;
-
-    public ShippingTests() => client = app.CreateClient();
-    public void Dispose() => app.Dispose();
-
     Task<JsonElement> Preview(byte[] pdf, bool excludeZero = false) =>
         client.Form("/api/shipping/import-preview", [("excludeZeroFreight", excludeZero ? "true" : "false")], ("file", "shipments.pdf", pdf)).Json200();
 

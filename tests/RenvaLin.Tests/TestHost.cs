@@ -30,6 +30,7 @@ public class App(params (string Key, string Value)[] settings) : WebApplicationF
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("DataRoot", DataRoot);
+        builder.UseSetting("ReynoldsPartsDirectory", DataRoot);
         builder.UseSetting("FeedbackFile", Path.Combine(DataRoot, "feedback", "FEATURES_AND_FIXES.md"));
         foreach (var (key, value) in settings) builder.UseSetting(key, value);
         if (settings.Any(setting => setting.Key == "EnableInventoryReceiving")) builder.UseEnvironment("Development");
@@ -44,6 +45,15 @@ public class App(params (string Key, string Value)[] settings) : WebApplicationF
 }
 
 public sealed class InventoryApp() : App(("EnableInventoryReceiving", "true"));
+
+/// <summary>A test class with its own program, fresh data folder and client.</summary>
+public abstract class AppTests(App? program = null) : IDisposable
+{
+    protected readonly App app = program ?? new App();
+    HttpClient? http;
+    protected HttpClient client => http ??= app.CreateClient();
+    public virtual void Dispose() => app.Dispose();
+}
 
 public static class Http
 {

@@ -30,6 +30,12 @@ public static class Workspace
     public static Task<JsonElement> Approve(this HttpClient client, string batchId, JsonElement invoice, params (string AccountId, decimal Amount)[] allocations) =>
         client.Post($"/api/batches/{batchId}/invoices/{invoice.GetProperty("number").GetString()}/review", Review(invoice, true, allocations)).Json200();
 
+    public static object Rule(string name, string parts, string accountId) => new
+    {
+        id = "", name, matchKind = "part", matchValue = parts, sign = "", shares = new[] { new { accountId, percent = 100m } },
+        active = true, effectiveFrom = "", effectiveTo = "", version = 0
+    };
+
     public static async Task<JsonElement> State(this HttpClient client) => await client.GetAsync("/api/state").Json200();
 
     public static JsonElement Invoice(this JsonElement batch, int index = 0) => batch.GetProperty("invoices")[index];
