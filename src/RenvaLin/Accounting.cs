@@ -212,8 +212,7 @@ public static class Accounting
         var date = invoice.Date;
         var rules = state.Rules.Where(rule => rule.Active && rule.MatchKind == "part" &&
             (rule.EffectiveFrom == "" || string.CompareOrdinal(rule.EffectiveFrom, date) <= 0) &&
-            (rule.EffectiveTo == "" || string.CompareOrdinal(rule.EffectiveTo, date) >= 0) &&
-            (rule.Sign is not ("positive" or "negative") || rule.Sign == (invoice.Net < 0 ? "negative" : "positive"))).ToList();
+            (rule.EffectiveTo == "" || string.CompareOrdinal(rule.EffectiveTo, date) >= 0)).ToList();
         var allocations = new List<Allocation>();
         var reasons = new List<string>();
         foreach (var line in invoice.Lines)
