@@ -112,7 +112,7 @@ public sealed class LicenseService(
       IssuerSigningKeys = keys
     });
     if (!result.IsValid || result.SecurityToken is not JsonWebToken validated) throw new LicenseValidationException(result.Exception?.Message ?? "The license certificate is invalid.");
-    var claims = JsonDocument.Parse(Base64UrlEncoder.Decode(validated.EncodedPayload)).RootElement;
+    var claims = JsonSerializer.Deserialize<JsonElement>(Base64UrlEncoder.Decode(validated.EncodedPayload));
     if (String(claims, "productId") != ProductId) throw new LicenseValidationException("The certificate is for a different product.");
     if (!Guid.TryParse(String(claims, "installationId"), out var tokenInstallation) || tokenInstallation != Guid.Parse(Data.ComputerCode)) throw new LicenseValidationException("The certificate belongs to another computer.");
     if (claims.TryGetProperty("permissions", out var permissions) && permissions.EnumerateArray().Any(f => f.ValueKind != JsonValueKind.String || f.GetString() is not ("coding" or "export"))) throw new LicenseValidationException("The certificate grants an unrecognized capability.");
