@@ -170,7 +170,7 @@ public sealed class PdfService
         var statementCustomer = weekly.Customer;
         var summaries = Parse(summary); var details = Parse(detail);
         var batch = new Batch { Statement = statement, Summary = summary, Detail = detail, Issues = weekly.Issues.ToList() };
-        foreach (var row in weekly.Invoices)
+        foreach (var row in weekly.Invoices.DistinctBy(row => row.Number))
         {
             var number = row.Number; var amount = row.Net; var date = row.Date;
             var summaryPages = summaries.Where(p => p.Number == number).ToList();

@@ -35,6 +35,18 @@ public sealed class InvoiceWorkflowTests : AppTests
     }
 
     [Fact]
+    public async Task AStatementListingAnInvoiceTwiceImportsItOnceAndHoldsItBack()
+    {
+        var stock = await client.Account("Parts stock", "210");
+        var batch = await client.Upload("/api/import", ("statement", "statement.pdf", Files.Statement("2026-01-08", Workspace.Brakes, Workspace.Brakes)),
+            ("summary", "summary.pdf", Files.Summary(Workspace.Brakes)), ("detail", "detail.pdf", Files.Detail(Workspace.Brakes))).Json200();
+        Assert.Equal(Workspace.Brakes.Number, Assert.Single(batch.GetProperty("invoices").EnumerateArray()).GetProperty("number").GetString());
+        Assert.Contains("Duplicate invoice numbers in weekly statement.", batch.GetProperty("issues").EnumerateArray().Select(issue => issue.GetString()));
+        Assert.StartsWith("Resolve document reconciliation issues", await client.Post($"/api/batches/{batch.Id()}/invoices/{Workspace.Brakes.Number}/review",
+            Workspace.Review(batch.Invoice(), true, (stock, 80m))).Error());
+    }
+
+    [Fact]
     public async Task CodesApprovesExportsAndEmailsAPacket()
     {
         var stock = await client.Account("Parts stock", "210");
