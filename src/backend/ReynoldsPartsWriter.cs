@@ -77,7 +77,7 @@ public sealed class ReynoldsPartsWriter(
             var content = new StringBuilder();
             content.Append("PP.IDENT: PQ, \"Snap-on Parts Writer 1.0\", PW1.0, ")
                 .Append(now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)).Append(", ")
-                .Append(now.ToString("hhmmss", CultureInfo.InvariantCulture))
+                .Append(now.ToString("HHmmss", CultureInfo.InvariantCulture))
                 .Append(", XX,  ,  , __, , , , \r\n");
             foreach (var line in lines)
                 content.Append("PP.LINEITEM: ").Append(line.PartNumber!.Trim()).Append(", ")

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace RenvaLin.Tests;
 
@@ -105,5 +107,20 @@ public sealed class ECommTests : AppTests
         Assert.Equal(1, sent.GetProperty("linesWritten").GetInt32());
         Assert.Contains("PP.LINEITEM: 19300001, 02, P,\"\"", File.ReadAllText(Path.Combine(app.DataRoot, "AMDSGMPP.txt")));
         Assert.StartsWith("Selected lines changed", await client.Post("/api/ecomm/orders/E1001/reynolds-parts", new { lines = new[] { new { lineId = line.Id(), sourceFingerprint = "stale" } } }).Error());
+    }
+
+    [Fact]
+    public async Task WritesTheReynoldsHeaderTimeOnA24HourClock()
+    {
+        var line = (await ImportedOrder()).GetProperty("lines")[0];
+        var writer = new ReynoldsPartsWriter(app.Services.GetRequiredService<Store>(), new Afternoon(), NullLogger<ReynoldsPartsWriter>.Instance, app.DataRoot);
+        writer.Send("E1001", new([new(line.Id(), line.GetProperty("sourceFingerprint").GetString()!)]), default);
+        Assert.Contains(", 20261210, 154342, ", File.ReadAllText(Path.Combine(app.DataRoot, "AMDSGMPP.txt")));
+    }
+
+    sealed class Afternoon : TimeProvider
+    {
+        public override DateTimeOffset GetUtcNow() => new(2026, 12, 10, 15, 43, 42, TimeSpan.Zero);
+        public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
     }
 }
