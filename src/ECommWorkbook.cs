@@ -91,7 +91,7 @@ public static class ECommWorkbook
             return new(fileName, hash, previews, rows, issues);
         }
         catch (InvalidDataException) { throw; }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException or FormatException or OverflowException)
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or FormatException or OverflowException or System.Xml.XmlException)
         {
             throw new InvalidDataException("The Excel workbook could not be read. Re-download it as .xlsx and try again.", ex);
         }
@@ -120,7 +120,7 @@ public static class ECommWorkbook
         var row = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var pair in headerMap) row[pair.Value] = values.GetValueOrDefault(pair.Key)?.Trim() ?? "";
         var issues = new List<ECommImportIssue>();
-        var order = Required(row, "Order Number");
+        var order = Required(row, "Order Number", sheet, rowNumber, issues);
         var date = ParseDate(row, "Order Date", sheet, rowNumber, issues);
         if (order == "" || date == "") return (null, issues);
         var part = Text(row, "Part #");
@@ -196,7 +196,7 @@ public static class ECommWorkbook
         if (entry is null) return [];
         using var stream = entry.Open();
         var document = XDocument.Load(stream);
-        var custom = document.Descendants(Main + "numFmt").Where(format => Regex.IsMatch(((string?)format.Attribute("formatCode") ?? "").ToLowerInvariant().Replace("\"", ""), @"(^|[^\\])([ymdhs])")).Select(format => int.TryParse((string?)format.Attribute("numFmtId"), out var id) ? id : -1).Where(id => id >= 0).ToHashSet();
+        var custom = document.Descendants(Main + "numFmt").Where(format => Regex.IsMatch(Regex.Replace(((string?)format.Attribute("formatCode") ?? "").ToLowerInvariant(), @"""[^""]*""|\[(?![hms]+\])[^\]]*\]", ""), @"(^|[^\\])([ymdhs])")).Select(format => int.TryParse((string?)format.Attribute("numFmtId"), out var id) ? id : -1).Where(id => id >= 0).ToHashSet();
         custom.UnionWith(Enumerable.Range(14, 9));
         custom.UnionWith(Enumerable.Range(27, 10));
         custom.UnionWith([45, 46, 47, 50, 51, 52, 53, 54, 55, 56, 57, 58]);
@@ -243,7 +243,12 @@ public static class ECommWorkbook
     }
     private static string NormalizeHeader(string value) => new(value.Trim().Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
     private static string Text(Dictionary<string, string> row, string header) => row.GetValueOrDefault(header)?.Trim() ?? "";
-    private static string Required(Dictionary<string, string> row, string header) => Text(row, header);
+    private static string Required(Dictionary<string, string> row, string header, string sheet, int rowNumber, List<ECommImportIssue> issues)
+    {
+        var value = Text(row, header);
+        if (value == "") issues.Add(new(sheet, rowNumber, header, "Required value is blank."));
+        return value;
+    }
     private static string Reference(Dictionary<string, string> row, string header, string sheet, int rowNumber, List<ECommImportIssue> issues)
     {
         var value = Text(row, header);

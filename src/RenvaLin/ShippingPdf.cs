@@ -51,9 +51,9 @@ public static class ShippingPdf
                 var lines = Integer(totals, @"Total Lines:\s*(\d+)", "total lines", page.Number);
                 var header = Text(totalsWords);
                 var facilityNumber = Required(header, @"Facility:\s*(\S+)", "facility", page.Number);
-                var weight = Required(header, @"Gross Weight:\s*(\d+(?:\.\d+)?)", "gross weight", page.Number);
+                var weight = Required(header, @"Gross Weight:\s*(\d[\d,]*(?:\.\d+)?)", "gross weight", page.Number);
                 var content = new ShippingContent(customer, number, shipmentDate.ToString("yyyy-MM-dd"), carrier, facilityNumber,
-                    freight, handling, value, pieces, decimal.Parse(weight, CultureInfo.InvariantCulture), lines, items)
+                    freight, handling, value, pieces, decimal.Parse(weight, NumberStyles.Number, CultureInfo.InvariantCulture), lines, items)
                     { Warnings = warnings };
                 current = new ParsedShippingShipment(content, [page.Number - 1]);
                 shipments.Add(current);
@@ -224,7 +224,7 @@ public static class ShippingPdf
 
     private static decimal Decimal(string text, string field, int page)
     {
-        Accounting.Require(decimal.TryParse(text, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign,
+        Accounting.Require(decimal.TryParse(text, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands,
             CultureInfo.InvariantCulture, out var value), $"Shipping {field} could not be read on PDF page {page}.");
         return value;
     }

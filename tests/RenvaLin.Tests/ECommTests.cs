@@ -7,8 +7,8 @@ namespace RenvaLin.Tests;
 public sealed class ECommTests : AppTests
 {
     static readonly string[] Header = ["Order Number", "Order Date", "First Name", "Last Name", "Dealer Inv. #", "Line Status", "Order Status", "Part #", "QTY", "Core Charge", "Seller Price", "Total Cost"];
-    static string[] Row(string part, string status = "Ordered", string date = "2026-01-05", string quantity = "2") =>
-        ["E1001", date, "Ann", "Lee", "19000001", status, status, part, quantity, "15.00", "100.00", "230.00"];
+    static string[] Row(string part, string status = "Ordered", string date = "2026-01-05", string quantity = "2", string order = "E1001") =>
+        [order, date, "Ann", "Lee", "19000001", status, status, part, quantity, "15.00", "100.00", "230.00"];
 
     Task<JsonElement> Preview(byte[] workbook) => client.Upload("/api/ecomm/import-preview", ("file", "orders.xlsx", workbook)).Json200();
 
@@ -53,14 +53,22 @@ public sealed class ECommTests : AppTests
     }
 
     [Theory]
-    [InlineData("13/45/2026", "2", "'13/45/2026' is not a recognized date.")]
-    [InlineData("2026-01-05", "two", "'two' is not a valid decimal value.")]
-    public async Task AWorkbookWithABadRequiredValueIsRefused(string date, string quantity, string message)
+    [InlineData("E1001", "13/45/2026", "2", "'13/45/2026' is not a recognized date.")]
+    [InlineData("E1001", "2026-01-05", "two", "'two' is not a valid decimal value.")]
+    [InlineData("", "2026-01-05", "2", "Required value is blank.")]
+    public async Task AWorkbookWithABadRequiredValueIsRefused(string order, string date, string quantity, string message)
     {
-        var workbook = Files.Workbook(Header, Row("19300001", date: date, quantity: quantity));
+        var workbook = Files.Workbook(Header, Row("19300001", date: date, quantity: quantity, order: order));
         var preview = await Preview(workbook);
         Assert.Equal(message, preview.GetProperty("issues")[0].GetProperty("message").GetString());
         Assert.Equal("Resolve the required Excel import errors before committing. " + message, await Import(workbook, preview).Error());
+    }
+
+    [Fact]
+    public async Task ReadsAmountsStoredAsNumbersInARedCurrencyFormat()
+    {
+        var preview = await Preview(Files.Workbook("\"$\"#,##0.00_);[Red](\"$\"#,##0.00)", Header, Row("19300001")));
+        Assert.Equal((0, 1), (preview.GetProperty("issues").GetArrayLength(), preview.GetProperty("added").GetInt32()));
     }
 
     [Fact]

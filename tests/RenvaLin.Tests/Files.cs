@@ -74,7 +74,7 @@ public static class Files
             Text("Total Freight Pieces: 1", 300, 534);
             Text($"Total Lines: {shipment.Parts.Length}", 300, 522);
             Text("Facility: 123", 700, 570);
-            Text("Gross Weight: 5.5", 700, 558);
+            Text("Gross Weight: 1,250.5", 700, 558);
             const double top = 480, headerBottom = 460, row = 20, width = 88;
             for (var column = 0; column <= headings.Length; column++)
                 page.DrawRectangle(new PdfPoint(20 + column * width, headerBottom), 0.5, top - headerBottom, 0.5, true);
@@ -93,7 +93,10 @@ public static class Files
     }
 
     /// <summary>An .xlsx with one worksheet of inline strings: the parts the E-Comm import reads.</summary>
-    public static byte[] Workbook(params string[][] rows)
+    public static byte[] Workbook(params string[][] rows) => Workbook("", rows);
+
+    /// <summary>The same, with numeric cells stored as numbers in the given number format when one is given.</summary>
+    public static byte[] Workbook(string numberFormat, params string[][] rows)
     {
         using var memory = new MemoryStream();
         using (var zip = new ZipArchive(memory, ZipArchiveMode.Create))
@@ -106,8 +109,13 @@ public static class Files
             const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
             Entry("xl/workbook.xml", $"<workbook xmlns=\"{main}\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Orders\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
             Entry("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
+            if (numberFormat != "")
+                Entry("xl/styles.xml", $"<styleSheet xmlns=\"{main}\"><numFmts><numFmt numFmtId=\"164\" formatCode=\"{SecurityElement.Escape(numberFormat)}\"/></numFmts>" +
+                    "<cellXfs><xf numFmtId=\"0\"/><xf numFmtId=\"164\"/></cellXfs></styleSheet>");
             Entry("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{main}\"><sheetData>" + string.Concat(rows.Select((row, index) =>
-                $"<row r=\"{index + 1}\">" + string.Concat(row.Select(cell => $"<c t=\"inlineStr\"><is><t>{SecurityElement.Escape(cell)}</t></is></c>")) + "</row>")) +
+                $"<row r=\"{index + 1}\">" + string.Concat(row.Select(cell => numberFormat != "" && decimal.TryParse(cell, CultureInfo.InvariantCulture, out _)
+                    ? $"<c s=\"1\"><v>{cell}</v></c>"
+                    : $"<c t=\"inlineStr\"><is><t>{SecurityElement.Escape(cell)}</t></is></c>")) + "</row>")) +
                 "</sheetData></worksheet>");
         }
         return memory.ToArray();

@@ -23,6 +23,7 @@ public sealed class ShippingTests : AppTests
         Assert.Equal("S1001", shipment.GetProperty("content").GetProperty("number").GetString());
         Assert.Equal(["19300001", "19300002"], shipment.GetProperty("content").GetProperty("lines").EnumerateArray().Select(line => line.GetProperty("shippedPartNumber").GetString()));
         Assert.Equal(10m, shipment.GetProperty("content").GetProperty("freightAmount").GetDecimal());
+        Assert.Equal(1250.5m, shipment.GetProperty("content").GetProperty("grossWeight").GetDecimal());
 
         preview = await Preview(pdf);
         var stale = preview.GetProperty("revision").GetString();

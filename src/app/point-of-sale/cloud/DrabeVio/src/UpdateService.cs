@@ -26,7 +26,7 @@ public sealed class UpdateService(HttpClient http, IConfiguration configuration,
         if (release.Product != LicenseService.ProductId) throw new InvalidDataException("The release feed is for a different product.");
         if (release.SchemaVersion != SchemaVersion) throw new InvalidDataException("The release feed uses an unknown schema version.");
         if (!System.Version.TryParse(release.Version, out var published)) throw new InvalidDataException("The release feed has an invalid version.");
-        return new(Version.Version, release.Version, published > System.Version.Parse(Version.Version), release.PublishedAt,
+        return new(Version.Version, release.Version, published > System.Version.Parse(Version.Version.Split('-')[0]), release.PublishedAt,
             release.ReleaseNotes, release.Downloads, clock.GetUtcNow());
     }
 }
