@@ -2,7 +2,6 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using System.Text.RegularExpressions;
-using PdPage = PdfSharp.Pdf.PdfPage;
 
 namespace RenvaLin;
 
@@ -58,11 +57,11 @@ public sealed class AnnotatedDetailPdfService(Store store)
                 .Where(e => e.InvoiceKey == key && e.LineIndex == index &&
                     (date is null || string.CompareOrdinal(e.Date, date) <= 0))
                 .Sum(e => e.Quantity);
-            var placement = review is null ? "UNKNOWN - not reviewed" :
+            var status = review is null ? "UNKNOWN - not reviewed" :
                 received == review.BilledQuantity ? "FULLY ARRIVED" :
                 received == 0m ? "UNKNOWN ARRIVAL - no receipts recorded" :
                     $"PARTIAL - {received.ToString(System.Globalization.CultureInfo.InvariantCulture)} of {review.BilledQuantity.ToString(System.Globalization.CultureInfo.InvariantCulture)} arrived";
-            var status = "Not crossed out (not fully arrived)";
+            var placement = "Not crossed out (not fully arrived)";
             if (review is not null && received == review.BilledQuantity)
             {
                 var matches = rows.Where(r => r.Page == line.Page &&
@@ -96,21 +95,21 @@ public sealed class AnnotatedDetailPdfService(Store store)
                         var y = sourcePage.Height - ((row.Bottom + row.Top) / 2.0);
                         graphics.DrawLine(new XPen(XColors.Red, 1.4), row.Left, y, row.Right, y);
                         drawn = true;
-                        status = "Crossed out on source page";
+                        placement = "Crossed out on source page";
                     }
                 }
-                if (!drawn) status = "SKIPPED CROSSOUT - source coordinates could not be uniquely verified";
+                if (!drawn) placement = "SKIPPED CROSSOUT - source coordinates could not be uniquely verified";
             }
             lines.Add(new DetailAnnotationLine(index, line.Page, line.PartNumber,
-                placement, status));
+                status, placement));
         }
         using var output = new MemoryStream();
         annotated.Save(output);
         using var audit = PdfReader.Open(new MemoryStream(WriteAudit(invoice.Number, lines, date)), PdfDocumentOpenMode.Import);
         using var original = PdfReader.Open(new MemoryStream(output.ToArray()), PdfDocumentOpenMode.Import);
         using var combined = new PdfSharp.Pdf.PdfDocument();
-        foreach (PdPage page in audit.Pages) combined.AddPage(page);
-        foreach (PdPage page in original.Pages) combined.AddPage(page);
+        foreach (PdfPage page in audit.Pages) combined.AddPage(page);
+        foreach (PdfPage page in original.Pages) combined.AddPage(page);
         using var final = new MemoryStream();
         combined.Save(final);
         return new AnnotatedDetailPdf(final.ToArray(), lines);
