@@ -155,10 +155,10 @@ app.MapPost("/api/feedback", async (HttpRequest request, CancellationToken cance
     Accounting.Require(request.HasFormContentType, "Submit feedback as a multipart form.");
     var form = await request.ReadFormAsync(cancellationToken);
     var screenshots = form.Files.ToList();
-    Accounting.Require(screenshots.Count <= 3, "Attach no more than 3 screenshots.");
-    Accounting.Require(screenshots.All(file => file.Length > 0 && file.Length <= 5L * 1024 * 1024),
+    Accounting.Require(screenshots.Count <= FeedbackInbox.MaximumAttachments, "Attach no more than 3 screenshots.");
+    Accounting.Require(screenshots.All(file => file.Length > 0 && file.Length <= FeedbackInbox.MaximumAttachmentBytes),
         "Each screenshot must be at most 5 MB.");
-    Accounting.Require(screenshots.Sum(file => file.Length) <= 15L * 1024 * 1024,
+    Accounting.Require(screenshots.Sum(file => file.Length) <= FeedbackInbox.MaximumTotalAttachmentBytes,
         "Screenshots must total no more than 15 MB.");
     var attachments = new List<byte[]>();
     foreach (var file in screenshots)
