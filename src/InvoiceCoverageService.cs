@@ -13,9 +13,6 @@ public sealed class InvoiceCoverageService(Store store, PdfService pdf, TimeProv
     // Immutable document bytes deterministically produce one parsed statement. Keying by stored document ID makes the
     // cache cover all imported copies of the same weekly PDF.
     private readonly ConcurrentDictionary<string, ParsedWeeklyStatement> parsedStatements = new();
-    private Store store = store;
-    private PdfService pdf = pdf;
-    private TimeProvider time = time;
 
     public CoverageSubmissionResponse SetSubmittedDates(
         UpdateCoverageSubmissionsRequest request, CancellationToken cancellationToken)

@@ -272,8 +272,7 @@ app.MapPost("/api/gl-statements", async (HttpRequest request, CancellationToken 
         "Monthly statement must be a PDF.");
     await using var memory = new MemoryStream();
     await file.CopyToAsync(memory, cancellationToken);
-    var sourceDocumentDraft = pdf.Upload(memory.ToArray(), file.FileName);
-    var document = sourceDocumentDraft with { Kind = "monthly-statement" };
+    var document = pdf.Upload(memory.ToArray(), file.FileName) with { Kind = "monthly-statement" };
     return store.Update(state =>
     {
         var existing = state.Documents.FindIndex(d => d.Id == document.Id);
@@ -515,8 +514,7 @@ Batch RegisterImportedBatch(Batch batch, List<DocumentRef> documents) => store.U
         var sourceCoding = Signature(sourceInvoice);
         Accounting.Require(codedMatches.All(row => Signature(row.Invoice) == sourceCoding),
             $"Invoice {invoice.Number} has conflicting saved coding in earlier batches. Resolve that coding before importing.");
-        var inheritedMarker = postedMatches.Count > 0;
-        invoice.AlreadyPostedToAccounting = inheritedMarker;
+        invoice.AlreadyPostedToAccounting = postedMatches.Count > 0;
         invoice.Allocations = sourceInvoice.Allocations.ToList();
         invoice.IsRalvevan = sourceInvoice.IsRalvevan;
         invoice.RalvevanInvoiceReferences = sourceInvoice.RalvevanInvoiceReferences.Select(row => new RalvevanInvoiceReference(row.PartNumber, row.InvoiceNumbers.ToList())).ToList();

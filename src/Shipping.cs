@@ -43,8 +43,7 @@ public sealed class ShippingService(Store store)
         {
             Accounting.Require(request.Revision == Revision(state), "Shipping Review changed since this preview. Preview the file again before importing.");
             var document = state.Documents.FirstOrDefault(document => document.Id == request.DocumentId) ?? throw new ArgumentException("Preview the shipping PDF before importing.");
-            var pdfBytes = ReadDocument(document.Id);
-            var parsed = ShippingPdf.Parse(pdfBytes);
+            var parsed = ShippingPdf.Parse(ReadDocument(document.Id));
             var groups = parsed.GroupBy(shipment => Id(shipment.Content)).ToList();
             var selected = groups.Where(group => !request.ExcludeZeroFreight || group.First().Content.EffectiveFreight != 0m).ToList();
             Accounting.Require(selected.Select(group => group.Key).Where(id => state.Shipments.Any(record => record.Id == id)).ToHashSet().SetEquals(decisions.Select(decision => decision.Id)),

@@ -41,8 +41,7 @@ public sealed class Store
     {
         lock (gate)
         {
-            var state = Load();
-            return read(state);
+            return read(Load());
         }
     }
     public T Update<T>(Func<AppState, T> update)

@@ -7,7 +7,7 @@ public static class WeeklyStatements
 {
     public static DateOnly WeekEnding(DateOnly date)
     {
-        var delta = (((int)DayOfWeek.Thursday) - (int)date.DayOfWeek + 7) % 7;
+        var delta = (DayOfWeek.Thursday - date.DayOfWeek + 7) % 7;
         return date.AddDays(delta);
     }
 
