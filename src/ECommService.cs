@@ -83,7 +83,7 @@ public sealed class ECommService(Store store, TimeProvider time)
 
     public ECommDashboard Dashboard(AppState state)
     {
-        var attemptedAt = time.GetUtcNow();
+        var now = time.GetUtcNow();
         var localMonth = DateTimeOffset.Now.ToString("yyyy-MM");
         var lastImported = state.ECommImportHistory
             .Where(history => history.Successful && !history.Repeated)
@@ -110,7 +110,7 @@ public sealed class ECommService(Store store, TimeProvider time)
         return new(
             lastImported,
             null,
-            lastImported is null || attemptedAt - lastImported.Value > TimeSpan.FromHours(120),
+            lastImported is null || now - lastImported.Value > TimeSpan.FromHours(120),
             state.ECommOrders.Count,
             totalLines,
             monthOrders,
@@ -292,7 +292,7 @@ public sealed class ECommService(Store store, TimeProvider time)
             .GroupBy(line => (line.OrderNumber, line.Pmr))
             .Select(group =>
             {
-                var repeated = group.Select(line => line.NetPayout)
+                var observedPayouts = group.Select(line => line.NetPayout)
                     .Where(value => value is not null)
                     .Select(value => value!.Value)
                     .Distinct()
@@ -302,9 +302,9 @@ public sealed class ECommService(Store store, TimeProvider time)
                     group.Key.OrderNumber,
                     group.Key.Pmr,
                     group.Count(),
-                    repeated,
+                    observedPayouts,
                     group.Sum(line => line.NetPayout ?? 0m),
-                    repeated.Count == 0 ? null : repeated.Sum());
+                    observedPayouts.Count == 0 ? null : observedPayouts.Sum());
             })
             .OrderBy(capture => capture.OrderNumber, StringComparer.OrdinalIgnoreCase)
             .ThenBy(capture => capture.Pmr, StringComparer.OrdinalIgnoreCase)

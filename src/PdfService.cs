@@ -30,10 +30,10 @@ public sealed class PdfService
         using var packet = PdfReader.Open(source, PdfDocumentOpenMode.Import);
         var start = export.page.Page - 1;
         Accounting.Require(start >= 0 && pageCount > 0 && start + pageCount <= packet.PageCount, "The saved packet does not contain the invoice pages recorded in its audit.");
-        using var page = new PdfSharp.Pdf.PdfDocument();
-        for (var copyPage = start; copyPage < start + pageCount; copyPage++) page.AddPage(packet.Pages[copyPage]);
+        using var invoicePdf = new PdfSharp.Pdf.PdfDocument();
+        for (var copyPage = start; copyPage < start + pageCount; copyPage++) invoicePdf.AddPage(packet.Pages[copyPage]);
         using var buffer = new MemoryStream();
-        page.Save(buffer, false);
+        invoicePdf.Save(buffer, false);
         return buffer.ToArray();
     }
     public static List<ExportInvoicePage> ExportInvoicePages(ExportRecord export)

@@ -102,8 +102,8 @@ public sealed class ReceiptImportService
    var candidates=lines.Where(status=>status.Review is {} review&&review.ShipmentNumber.Equals(row.ShipmentNumber,StringComparison.OrdinalIgnoreCase)&&review.PartNumber.Equals(row.PartNumber,StringComparison.OrdinalIgnoreCase)&&SamePdc(row.Pdc??"",review.FacilityCode)).GroupBy(status=>(status.InvoiceKey,status.LineIndex)).Select(group=>group.First()).ToList();
    if(candidates.Count==0)return new ReceiptRowMatch(row.Id,"unmatched","No verified invoice line matches shipment, shipped part and PDC. Review its original detailed invoice.","","",-1);
    if(candidates.Count>1)return new ReceiptRowMatch(row.Id,"ambiguous","Multiple distinct invoice lines match; resolve the invoice conflict before importing.","","",-1);
-   var line=candidates[0];var review2=line.Review!;
-   if((Math.Sign(row.Quantity.Value)==Math.Sign(review2.BilledQuantity)&&Math.Abs(line.ReceivedQuantity+row.Quantity.Value)<=Math.Abs(review2.BilledQuantity)))return new ReceiptRowMatch(row.Id,"proposed","Unique verified invoice-line match; inspect both originals before confirming.",line.InvoiceNumber,line.BatchId,line.LineIndex);
+   var line=candidates[0];var lineReview=line.Review!;
+   if((Math.Sign(row.Quantity.Value)==Math.Sign(lineReview.BilledQuantity)&&Math.Abs(line.ReceivedQuantity+row.Quantity.Value)<=Math.Abs(lineReview.BilledQuantity)))return new ReceiptRowMatch(row.Id,"proposed","Unique verified invoice-line match; inspect both originals before confirming.",line.InvoiceNumber,line.BatchId,line.LineIndex);
    return new ReceiptRowMatch(row.Id,"unmatched","Receipt sign or quantity exceeds the remaining signed billed quantity.","","",-1);
   }).ToList();
  }

@@ -29,10 +29,10 @@ public static class ShippingPdf
             var pageCount = int.Parse(pageMatch.Groups[2].Value, CultureInfo.InvariantCulture);
             Accounting.Require(pageCount is > 0 and <= 500 && pageNumber is > 0 && pageNumber <= pageCount,
                 $"Invalid shipment page sequence on PDF page {page.Number}.");
-            var (items, totalsWords, warnings, order, row) = ReadTable(page, wordLines);
+            var (items, totalsWords, warnings, orderNotes, lineNotes) = ReadTable(page, wordLines);
             if (pageNumber == 1)
             {
-                Accounting.Require(order == "" && row == "", $"Shipping notes have no preceding item on PDF page {page.Number}.");
+                Accounting.Require(orderNotes == "" && lineNotes == "", $"Shipping notes have no preceding item on PDF page {page.Number}.");
                 Accounting.Require(current == null || current.Pages.Count == expectedPages,
                     "A shipment is missing continuation pages. Export its complete details before importing.");
                 var markers = totalsWords.Where(word => word.Text == "Total").ToList();
@@ -67,13 +67,13 @@ public static class ShippingPdf
                     $"Shipment continuation page {page.Number} is missing, out of order, or belongs to a different shipment.");
                 Accounting.Require(Regex.Matches(text, @"Customer Code:\s*(\S+)").All(match =>
                     match.Groups[1].Value == current!.Content.Customer), $"Shipment continuation page {page.Number} belongs to a different customer.");
-                if (order != "" || row != "")
+                if (orderNotes != "" || lineNotes != "")
                 {
                     var lastItem = current!.Content.Lines[^1];
                     current.Content.Lines[^1] = lastItem with
                     {
-                        OrderNotes = string.Join(" ", new[] { lastItem.OrderNotes, order }.Where(note => note != "")),
-                        LineNotes = string.Join(" ", new[] { lastItem.LineNotes, row }.Where(note => note != ""))
+                        OrderNotes = string.Join(" ", new[] { lastItem.OrderNotes, orderNotes }.Where(note => note != "")),
+                        LineNotes = string.Join(" ", new[] { lastItem.LineNotes, lineNotes }.Where(note => note != ""))
                     };
                 }
                 current!.Pages.Add(page.Number - 1);
@@ -96,7 +96,7 @@ public static class ShippingPdf
         return shipments;
     }
 
-    private static (List<ShippingLine> Items, List<Word> TotalsWords, List<string> Warnings, string Order, string Row) ReadTable(Page page, List<List<Word>> wordLines)
+    private static (List<ShippingLine> Items, List<Word> TotalsWords, List<string> Warnings, string OrderNotes, string LineNotes) ReadTable(Page page, List<List<Word>> wordLines)
     {
         var words = wordLines.SelectMany(line => line).ToList();
         var header = words.FirstOrDefault(word => word.Text == "PO");
@@ -127,8 +127,8 @@ public static class ShippingPdf
         var separators = DistinctCoordinates(horizontals.Concat(headingHorizontals).Append(headerBottom)).OrderDescending().ToList();
         Accounting.Require(separators.Count >= 2, $"Shipping item row borders are missing on PDF page {page.Number}.");
         var items = new List<ShippingLine>();
-        var order = "";
-        var row = "";
+        var orderNotes = "";
+        var lineNotes = "";
         for (var index = 0; index < separators.Count - 1; index++)
         {
             var band = words.Where(word => CenterY(word) < separators[index] && CenterY(word) > separators[index + 1] &&
@@ -137,19 +137,19 @@ public static class ShippingPdf
             var note = Text(band);
             if (note.StartsWith("Order Notes:", StringComparison.Ordinal) || note.StartsWith("Line Notes:", StringComparison.Ordinal))
             {
-                var parsedOrder = Regex.Match(note, @"Order Notes:\s*(.*?)(?=\s*Line Notes:|$)", RegexOptions.Singleline).Groups[1].Value.Trim();
-                var parsedRow = Regex.Match(note, @"Line Notes:\s*(.*)$", RegexOptions.Singleline).Groups[1].Value.Trim();
+                var parsedOrderNotes = Regex.Match(note, @"Order Notes:\s*(.*?)(?=\s*Line Notes:|$)", RegexOptions.Singleline).Groups[1].Value.Trim();
+                var parsedLineNotes = Regex.Match(note, @"Line Notes:\s*(.*)$", RegexOptions.Singleline).Groups[1].Value.Trim();
                 if (items.Count == 0)
                 {
-                    order = string.Join(" ", new[] { order, parsedOrder }.Where(value => value != ""));
-                    row = string.Join(" ", new[] { row, parsedRow }.Where(value => value != ""));
+                    orderNotes = string.Join(" ", new[] { orderNotes, parsedOrderNotes }.Where(value => value != ""));
+                    lineNotes = string.Join(" ", new[] { lineNotes, parsedLineNotes }.Where(value => value != ""));
                 }
                 else
                 {
                     items[^1] = items[^1] with
                     {
-                        OrderNotes = parsedOrder == "" ? items[^1].OrderNotes : parsedOrder,
-                        LineNotes = parsedRow == "" ? items[^1].LineNotes : parsedRow
+                        OrderNotes = parsedOrderNotes == "" ? items[^1].OrderNotes : parsedOrderNotes,
+                        LineNotes = parsedLineNotes == "" ? items[^1].LineNotes : parsedLineNotes
                     };
                 }
                 continue;
@@ -168,7 +168,7 @@ public static class ShippingPdf
         var warnings = columns[^1] > page.Width + 1
             ? new List<string> { $"PDF page {page.Number}: right-side columns extend beyond the page edge. Use a landscape export to review clipped fields." }
             : [];
-        return (items, words.Where(word => CenterY(word) > headerTop).ToList(), warnings, order, row);
+        return (items, words.Where(word => CenterY(word) > headerTop).ToList(), warnings, orderNotes, lineNotes);
     }
 
     private static List<double> DistinctCoordinates(IEnumerable<double> coordinates)

@@ -23,10 +23,10 @@ public sealed class TotalVisOcr
 
     public List<ReceiptPageText> Read(byte[] bytes, CancellationToken ct)
     {
-        if (!require()) throw new InvalidDataException("The bundled offline OCR language model is missing or damaged. Reinstall the app before importing scans.");
-        using var image = new TesseractEngine(modelDirectory, "eng", EngineMode.LstmOnly);
-        using var numeric = new TesseractEngine(modelDirectory, "eng", EngineMode.LstmOnly);
-        if (!numeric.SetVariable("tessedit_char_whitelist", "0123456789")) throw new InvalidDataException("Offline OCR could not configure numeric table recognition.");
+        if (!ModelIsIntact()) throw new InvalidDataException("The bundled offline OCR language model is missing or damaged. Reinstall the app before importing scans.");
+        using var textEngine = new TesseractEngine(modelDirectory, "eng", EngineMode.LstmOnly);
+        using var numericEngine = new TesseractEngine(modelDirectory, "eng", EngineMode.LstmOnly);
+        if (!numericEngine.SetVariable("tessedit_char_whitelist", "0123456789")) throw new InvalidDataException("Offline OCR could not configure numeric table recognition.");
         using var pdf = PdfDocument.Open(bytes);
         var pageCount = pdf.NumberOfPages;
         Accounting.Require(pageCount > 0 && pageCount <= 100, "Receipt PDF must have 1 to 100 pages.");
@@ -48,11 +48,11 @@ public sealed class TotalVisOcr
                 ct.ThrowIfCancellationRequested();
                 if (!images[index].TryGetPng(out var png) || png is null) { warnings.Add("A scanned image could not be decoded for local OCR."); continue; }
                 using var pix = Pix.LoadFromMemory(png);
-                using var multi = image.Process(pix, PageSegMode.Auto);
-                pageText.Add(multi.GetText());
-                if (multi.GetMeanConfidence() < .60) warnings.Add("Low OCR confidence; check the original scan before confirming.");
-                using var single = numeric.Process(pix, PageSegMode.SparseText);
-                using var iterator = single.GetIterator();
+                using var textPage = textEngine.Process(pix, PageSegMode.Auto);
+                pageText.Add(textPage.GetText());
+                if (textPage.GetMeanConfidence() < .60) warnings.Add("Low OCR confidence; check the original scan before confirming.");
+                using var numericPage = numericEngine.Process(pix, PageSegMode.SparseText);
+                using var iterator = numericPage.GetIterator();
                 iterator.Begin();
                 do
                 {
@@ -66,7 +66,7 @@ public sealed class TotalVisOcr
         }
         return result;
     }
-    bool require()
+    bool ModelIsIntact()
     {
         var path = Path.Combine(modelDirectory, "eng.traineddata");
         return File.Exists(path) && Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))) == ModelHash;

@@ -19,10 +19,10 @@ public static class WeeklyStatements
 
     public static ParsedWeeklyStatement Parse(string text)
     {
-        var sd = Regex.Match(text, @"STATEMENT\s+DATE:\s*(\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase).Groups[1].Value;
+        var statementDateText = Regex.Match(text, @"STATEMENT\s+DATE:\s*(\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase).Groups[1].Value;
         var code = Regex.Match(text, @"DLR\s+CODE:\s*(\d+)", RegexOptions.IgnoreCase).Groups[1].Value;
-        Accounting.Require(text.Contains("WEEKLY STATEMENT", StringComparison.OrdinalIgnoreCase) && DateOnly.TryParseExact(sd, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) && code != "", "The statement must contain a recognized GM weekly statement, date, and dealer code.");
-        var statementDate = DateOnly.ParseExact(sd, "MM/dd/yyyy", CultureInfo.InvariantCulture);
+        Accounting.Require(text.Contains("WEEKLY STATEMENT", StringComparison.OrdinalIgnoreCase) && DateOnly.TryParseExact(statementDateText, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) && code != "", "The statement must contain a recognized GM weekly statement, date, and dealer code.");
+        var statementDate = DateOnly.ParseExact(statementDateText, "MM/dd/yyyy", CultureInfo.InvariantCulture);
         var rows = new List<WeeklyStatementInvoice>();
         var issues = new List<string>();
         foreach (var raw in text.Split('\n'))
@@ -41,8 +41,8 @@ public static class WeeklyStatements
         }
         Accounting.Require(rows.Count > 0, "No statement invoice rows were recognized.");
         if (rows.Select(r => r.Number).Distinct().Count() != rows.Count) issues.Add("Duplicate invoice numbers in weekly statement.");
-        var subValue = Regex.Match(text, @"SUB-TOTAL\s+(-?[\d,]+\.\d{2}-?)", RegexOptions.IgnoreCase).Groups[1].Value;
-        if (subValue == "" || PdfService.Money(subValue) != rows.Sum(row => row.Net)) issues.Add("Statement subtotal could not be reconciled to parsed invoice rows.");
+        var subtotal = Regex.Match(text, @"SUB-TOTAL\s+(-?[\d,]+\.\d{2}-?)", RegexOptions.IgnoreCase).Groups[1].Value;
+        if (subtotal == "" || PdfService.Money(subtotal) != rows.Sum(row => row.Net)) issues.Add("Statement subtotal could not be reconciled to parsed invoice rows.");
         return new ParsedWeeklyStatement(statementDate.ToString("yyyy-MM-dd"), code, rows, [.. issues.Distinct()]);
     }
 }
